@@ -11,7 +11,7 @@ check() { # the line the program must print last
 }
 check 'ERROR: Initialization threw excepton: *'
 good='%B4111111111111111^DOE/JOHN    ^2512101?'
-printf '%s\n' "$good" '' '%B^DOE/JOHN^2512101?' "$good" > swipes
+printf '%s\n' "$good" '' '%B^DOE/JOHN^2512101?' "$good" "$good" > swipes
 dotnet "$root/stubs/bin/Debug/net10.0/stubs.dll" < swipes > /dev/null &
 pid=$!
 for i in {1..100}; do (: < /dev/tcp/127.0.0.1/12000) 2> /dev/null && break; sleep 0.2; done
@@ -22,6 +22,12 @@ check 'ERROR: User canceled transaction'
 check 'ERROR: Response: no card number'
 sed -i 's/8111/8112/' cs.ini
 check 'ERROR: No response from server'
-kill $pid
+python3 -c 'import http.server as h
+class H(h.BaseHTTPRequestHandler):
+	def do_POST(s): s.rfile.read(int(s.headers["Content-Length"])); s.send_response(200); s.end_headers(); s.wfile.write(b"status=OK&data=TOKER7")
+h.HTTPServer(("127.0.0.1",8112),H).serve_forever()' 2> /dev/null &
+sleep 1
+check 'OK: TOKER7 2512 DOE/JOHN'
+kill $pid $!
 echo "$pass passed, $fail failed"
 [ $fail = 0 ]

@@ -32,6 +32,7 @@ namespace TorriNix
 			}
 			catch (Exception ex) {
 				writeOutput("ERROR", "Initialization threw excepton: "+ex.Message);
+				if (ing != null) ing.disconnect();
 				return;
 			}
 
@@ -80,9 +81,9 @@ namespace TorriNix
 			if (datapos > 0)
 				output = response.Substring(datapos+5);
 
-			// Any "ER" anywhere in the raw response marks failure, even inside the token text; on
-			// success the token is printed with the expiry and holder name.
-			if (response.Contains("ER")) {
+			// A status of ERROR marks failure; on success the token is printed with the expiry
+			// and holder name.
+			if (response.StartsWith("status=ERROR")) {
 				writeOutput("ERROR", "Response: "+output);
 			} else {
 				output = String.Join(" ", new string[] {output, data.exp, data.name});
