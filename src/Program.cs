@@ -17,8 +17,7 @@ namespace TorriNix
 
 		static void Main(string[] args)
 		{
-			Hashtable inimap = new Hashtable();
-			inimap=CCPanPad.CCPanPad.loadIniFile("cs.ini");
+			Hashtable inimap=CCPanPad.CCPanPad.loadIniFile("cs.ini");
 
 			IngenicoBase ing = null;
 
