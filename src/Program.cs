@@ -93,12 +93,11 @@ namespace TorriNix
 		}
 
 		private static string padNumber(string num) {
-			string i = num.ToString();
 			// Only single-character values gain a leading zero, so "7" becomes "07".
-			if (i.Length < 2) {
-				i = "0"+i;
+			if (num.Length < 2) {
+				num = "0"+num;
 			}
-			return i;
+			return num;
 		}
 
 		private static expName parseTrack(string track) {
